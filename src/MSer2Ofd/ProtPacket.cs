@@ -216,7 +216,7 @@ namespace MSer2Ofd
                 // the checksum matched.
                 this.state = 0;
 
-                if (calcCRC (this.buff4debug, this.index4debug - 2) != this.crc)
+                if (calcCRC (this.buff4debug, this.index4debug - 1) != this.crc)
                 {
                     // On a mismatch packetReceived stays false and the packet is discarded.
                     Logger.logger.Info ("RxMachine - packetReceived with CRC ERROR");

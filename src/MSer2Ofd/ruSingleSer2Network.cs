@@ -240,7 +240,7 @@ namespace MSer2Ofd
         {
             int bufflen;
             bufflen = buff.Length;
-            LogInfo(String.Format("TX ANSWER CMD {0:X2}h, context {1:X2}h, errorcode {2:0}, counter {3:X2}h", (int)buff[7], buff[6], (int)(buff[9] + (buff[8] << 8)), buff[5]));
+            LogInfo(String.Format("TX ANSWER CMD {0:X2}h, context {1:X2}h, errorcode {2:0}, counter {3:X2}h", (int)buff[7], buff[6], (int)(buff[8] + (buff[9] << 8)), buff[5]));
             string debugString = "Sending buff : ";
 
             for (int i = 0; i < bufflen; i++)
