@@ -326,13 +326,13 @@ namespace MSer2Ofd
 				if (ruTcpConn.tcpconn.TryConnect(ipaddressstr,port))
                 {
                     LogInfo(ipaddressstr + ":" + port + " Connected");
-                   if (EvtOnConnectionChange != null) EvtOnConnectionChange(true);
                     ruTcpConn.threadTcp = null;
                     ruTcpConn.context = packetCmd.context;
                     ruTcpConn.incomingDataDecoder = new DecoderFlat();
                     ruTcpConn.tcpconn.SetEventHandlerNewTcpDataRx(EventHandlerNewTcpDataRx, ruTcpConn);
                     ruTcpConn.tcpconn.TryReadingData();
                     ruTcpConnList.Add(ruTcpConn);
+                    if (EvtOnConnectionChange != null) EvtOnConnectionChange(true);
                     errorCode = 0;
                 }
                 else
@@ -369,7 +369,6 @@ namespace MSer2Ofd
                     {
                         LogInfo("Disconnecting");
                         ruTcpConn.tcpconn.Disconnect();
-                        if (EvtOnConnectionChange != null) EvtOnConnectionChange(false);
                         LogInfo( "... done");
                         errorCode = 0;
                     }
@@ -383,6 +382,7 @@ namespace MSer2Ofd
                         LogInfo(String.Format("Removing connection from list ({0:0} connection now)",ruTcpConnList.Count()));
                         ruTcpConnList.RemoveAt(contextidx);
                         contextidx--;
+                        if (EvtOnConnectionChange != null) EvtOnConnectionChange(false);
                     }
                 }
             }
