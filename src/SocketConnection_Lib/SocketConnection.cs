@@ -35,7 +35,7 @@ namespace SocketConnection_Lib
                     {
                         return false;
                     }
-                    _socketClient = new Socket (addressFamily, SocketType.Stream, ProtocolType.IP);
+                    _socketClient = new Socket (addressFamily, socketType, protocolType);
                     _socketClient.Connect (ipAddress, port);
                     // The value stored in SocketIsConnected is the same one returned to the
                     // caller.
@@ -43,8 +43,11 @@ namespace SocketConnection_Lib
                 }
                 catch (SocketException)
                 {
-                    // A failed connect, such as a refused or unreachable endpoint, returns false
-                    // instead of throwing; any other exception is thrown again.
+                    // A failed connect, such as a refused or unreachable endpoint, closes and drops
+                    // the socket and returns false instead of throwing; any other exception is
+                    // thrown again.
+                    _socketClient?.Close ();
+                    _socketClient = null;
                     return false;
                 }
                 catch (Exception ae)
@@ -56,7 +59,7 @@ namespace SocketConnection_Lib
 
         public void Dispose ()
         {
-            return;
+            _socketClient?.Close ();
         }
     }
 }
