@@ -22,16 +22,21 @@ namespace MSer2Ofd
     public class ServiceMSer2Ofd : System.ServiceProcess.ServiceBase
     {
         /// <summary>
-        /// The insertion watcher is assigned here first and the removal watcher then overwrites it,
-        /// so this field ends up holding only the removal watcher.
+        /// The removal watcher; the insertion watcher is kept in wInsert. Both are stopped on stop.
         /// </summary>
         private ManagementEventWatcher w;
+        private ManagementEventWatcher wInsert;
         private System.ComponentModel.IContainer components;
         /// <summary>
         /// Maps a port name such as "COM3" to its running bridge; a name appears at most once,
         /// because AttachComPort skips names already present.
         /// </summary>
         private Dictionary<string, ruSingleSer2Network> ruSerialPortList = new Dictionary<string, ruSingleSer2Network>();
+        /// <summary>
+        /// Held by every path that reads or changes ruSerialPortList: the scan on start, the USB
+        /// event handlers on their worker threads, stop, and the connection-change handler.
+        /// </summary>
+        private readonly object ruSerialPortListLock = new object();
 
         public ServiceMSer2Ofd()
         {
@@ -54,7 +59,12 @@ namespace MSer2Ofd
 
         protected override void OnStop()
         {
-            this.RemoveAllOfdSerials();
+            wInsert?.Stop();
+            w?.Stop();
+            lock (ruSerialPortListLock)
+            {
+                this.RemoveAllOfdSerials();
+            }
             Logger.logger.Info("Service stopped");
         }
 
@@ -63,7 +73,10 @@ namespace MSer2Ofd
             this.AddInsetUSBHandler();
             this.AddRemoveUSBHandler();
 
-            this.UpdateComPorts();
+            lock (ruSerialPortListLock)
+            {
+                this.UpdateComPorts();
+            }
         }
 
         public void AddRemoveUSBHandler()
@@ -89,7 +102,7 @@ namespace MSer2Ofd
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message);
+                Logger.logger.Error(ex.Message);
                 if (w != null)
                 {
                     w.Stop();
@@ -109,16 +122,16 @@ namespace MSer2Ofd
                 oQuery.WithinInterval = new TimeSpan(0, 0, 3);
                 oQuery.Condition = @"TargetInstance ISA 'Win32_USBHub'";
 
-                w = new ManagementEventWatcher(oScope, oQuery);
-                w.EventArrived += new EventArrivedEventHandler(this.USBAdded);
-                w.Start();
+                wInsert = new ManagementEventWatcher(oScope, oQuery);
+                wInsert.EventArrived += new EventArrivedEventHandler(this.USBAdded);
+                wInsert.Start();
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message);
-                if (w != null)
+                Logger.logger.Error(ex.Message);
+                if (wInsert != null)
                 {
-                    w.Stop();
+                    wInsert.Stop();
                 }
             }
         }
@@ -130,13 +143,19 @@ namespace MSer2Ofd
             
             // A full rescan is repeated for each event; ports that are already bridged are skipped
             // by AttachComPort.
-            this.UpdateComPorts();
+            lock (ruSerialPortListLock)
+            {
+                this.UpdateComPorts();
+            }
         }
 
         public void USBRemoved(object sender, EventArgs e)
         {
             Logger.logger.Info("A USB device removed");
-            this.RemoveUninstalledComPorts();
+            lock (ruSerialPortListLock)
+            {
+                this.RemoveUninstalledComPorts();
+            }
         }
 
 
@@ -206,11 +225,14 @@ namespace MSer2Ofd
             MappedFileIPC mfIPC = new MappedFileIPC();
             mfIPC.MappedFileCreate("MSer2Ofd_mappedfile");
 
-            foreach (var item in ruSerialPortList)
+            lock (ruSerialPortListLock)
             {
-                foreach (var tm in (item.Value).GetConnectionsInfo)
+                foreach (var item in ruSerialPortList)
                 {
-                    connectedPorts += String.Format("{0}|{1}:{2:0},", item.Key, tm.ipAddress, tm.ipPort);
+                    foreach (var tm in (item.Value).GetConnectionsInfo)
+                    {
+                        connectedPorts += String.Format("{0}|{1}:{2:0},", item.Key, tm.ipAddress, tm.ipPort);
+                    }
                 }
             }
 
