@@ -140,7 +140,10 @@ namespace MSer2Ofd
                 LogInfo(String.Format("port_DataReceived {0:0} bytes",nbBytes));
                 if (packetRx.RxMachine(rxbuff, 0, nbBytes))
                 {
-                    listRx.Add(packetRx);// message queuing to avoid electrical noises problems
+                    lock (listRx)
+                    {
+                        listRx.Add(packetRx);// message queuing to avoid electrical noises problems
+                    }
                     packetRx=new ProtPacket();
                     Thread workerThread = new Thread(new ParameterizedThreadStart(threadHandlerNewPacketRx));
                     workerThread.Start();     // process paquet in a seperate thread
@@ -156,8 +159,11 @@ namespace MSer2Ofd
         private void HandlerNewPacketRx()
         {
             ProtPacket rxPacket;
-            rxPacket=listRx[0];
-            listRx.RemoveAt(0);
+            lock (listRx)
+            {
+                rxPacket=listRx[0];
+                listRx.RemoveAt(0);
+            }
 
             LogInfo(String.Format("Checking last response on ctx {0:X2}", rxPacket.context));
             lastResponse lastresp = LastPacketsHashtable[rxPacket.context] as lastResponse;
@@ -165,7 +171,9 @@ namespace MSer2Ofd
             {
                 LogError(String.Format("Resend last response on ctx {0:X2}", rxPacket.context));
                 LogPacketResp(lastresp.buffResponse);
+                mutexSendSerial.WaitOne();
                 serport.Write(lastresp.buffResponse, 0, lastresp.buffResponse.Length);
+                mutexSendSerial.ReleaseMutex();
             }
             else
             {
@@ -302,8 +310,8 @@ namespace MSer2Ofd
             try
             {
                 LogInfo("Trying to get parameters");
-                if (!packetCmd.GetParamStr(out hostname)) return;
-                if (!packetCmd.GetParamUshort16(out port)) return ;
+                if (!packetCmd.GetParamStr(out hostname)) throw new ArgumentException("No host name");
+                if (!packetCmd.GetParamUshort16(out port)) throw new ArgumentException("No port");
                 LogInfo("Connecting to : " + hostname + ":" + port);
                 try
                 {
@@ -549,6 +557,7 @@ namespace MSer2Ofd
                 uint timeout = BitConverter.ToUInt32(packetCmd.datafield.Skip(20).Take(4).ToArray(), 0);
 
                    LogInfo("Connecting to : " + ipaddressstr + ":" + portU);
+                   socketStruct.s?.Dispose();
                    socketStruct.s = new SocketConnection_Lib.SocketConnection();
                     
                    
@@ -577,10 +586,7 @@ namespace MSer2Ofd
           
             packetResp.PrepareResponse(packetCmd, errorCode);
 
-            if (errorCode == 0)
-            {
-                respSend(packetResp);
-            }
+            respSend(packetResp);
 
             return socketStruct;
         }
@@ -596,7 +602,8 @@ namespace MSer2Ofd
         }
 
         /// <summary>
-        /// Resolves the host name requested by the device and answers with its first address.
+        /// Resolves the host name requested by the device and answers with its first IPv4 address,
+        /// or with an error.
         /// </summary>
         protected IPHostEntry cmdCuGetHostByName(ProtPacket packetCmd)
         {
@@ -613,7 +620,8 @@ namespace MSer2Ofd
                 LogInfo("Trying to get parameters");
                 if (!packetCmd.GetParamStr(out hostname))
                 {
-                    ipHostEntry = Dns.GetHostEntry(hostname);
+                    packetResp.PrepareResponse(packetCmd, errorCode);
+                    respSend(packetResp);
                     return ipHostEntry;
                 }
                 
@@ -640,7 +648,7 @@ namespace MSer2Ofd
                     {
                         packetResp.SetParamInt16(0);
                         byte[] hostByByte;
-                        IPAddress ipAddress = IPAddress.Parse(ipHostEntry.AddressList[0].ToString());
+                        IPAddress ipAddress = ipHostEntry.AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
                         hostByByte = ipAddress.GetAddressBytes();
                         
                         packetResp.SetParamInt16(0);
@@ -657,6 +665,9 @@ namespace MSer2Ofd
                 {
                     ipAddrStr = hostname;
                     LogInfo(">>IP " + ipAddrStr);
+                    errorCode = 2097;
+                    packetResp.PrepareResponse(packetCmd, errorCode);
+                    respSend(packetResp);
                 }
                 return ipHostEntry;
             }
@@ -664,6 +675,8 @@ namespace MSer2Ofd
             {
                 errorCode = 2097;
                 Console.WriteLine(ex.ToString());
+                packetResp.PrepareResponse(packetCmd, errorCode);
+                respSend(packetResp);
                 return ipHostEntry;
             }
         }
@@ -674,6 +687,7 @@ namespace MSer2Ofd
             int errorCode = 0;
             ProtPacket packetResp = new ProtPacket();
             
+            s_Socket?.Close();
             s_Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
 
             packetResp.PrepareResponse(packetCmd, errorCode);
@@ -730,6 +744,8 @@ namespace MSer2Ofd
                     {
                         LogInfo(String.Format("======= exception =======" + " /// " + " /// " + "======= exception ======="));
                         LogInfo(String.Format("exception: {0}", ex.ToString()));
+                        errorCode = 2098;
+                        socketDataToSend = null;
                     }
                 }
                 else
@@ -739,6 +755,7 @@ namespace MSer2Ofd
             }
             catch (Exception ex)
             {
+                errorCode = 2098;
                 Console.WriteLine(ex.ToString());
             }
 
@@ -787,13 +804,22 @@ namespace MSer2Ofd
             int errorCode = 0;
             ProtPacket packetResp = new ProtPacket();
 
-            s_Socket.Close();
+            socketStruct.s?.Dispose();
+            try
+            {
+                s_Socket.Close();
 
                 if (!s_Socket.Connected)
                 {
                     LogInfo("Socket Closed!");
                 }
-            
+            }
+            catch (Exception ex)
+            {
+                errorCode = 2100;
+                LogError(ex.ToString());
+            }
+
             packetResp.PrepareResponse(packetCmd, errorCode);
             respSend(packetResp);
         }
@@ -823,15 +849,24 @@ namespace MSer2Ofd
                 return;
             }
 
-            byte[] serverData = new byte[flags];
+            byte[] serverData = new byte[bufferDataLength];
+            int received = 0;
 
             List<byte> bufferList = new List<byte>();
 
-            if (s_Socket.Available > 0)
+            try
             {
-                s_Socket.Receive(serverData, flags, SocketFlags.None);
-
+                if (s_Socket.Available > 0)
+                {
+                    received = s_Socket.Receive(serverData, bufferDataLength, SocketFlags.None);
+                }
             }
+            catch (Exception ex)
+            {
+                errorCode = 2099;
+                LogError(ex.ToString());
+            }
+            Array.Resize(ref serverData, received);
             newBytes = bufferList.ToArray();
 
             string hexStringRead = BitConverter.ToString(newBytes);
@@ -841,7 +876,7 @@ namespace MSer2Ofd
             packetResp.PrepareResponse(packetCmd, errorCode);
             packetResp.SetParamBuffer(serverData);
             
-            LogInfo(String.Format("data Length: {0}", flags.ToString()));
+            LogInfo(String.Format("data Length: {0}", serverData.Length));
             LogInfo(String.Format("data: {0}",ToHexString(serverData)));
             respSend(packetResp);
             Thread.Sleep(50);
@@ -854,31 +889,39 @@ namespace MSer2Ofd
             ProtPacket packetResp = new ProtPacket();
             byte[] DataField = null;
             
-            Int32 socketHandle = BitConverter.ToInt32(packetCmd.datafield.Take(4).ToArray(), 0);
-            Int32 level = BitConverter.ToInt32(packetCmd.datafield.Skip(4).Take(4).ToArray(), 0);
-            
-            SocketOptionLevel option_level = (SocketOptionLevel)BitConverter.ToInt32(packetCmd.datafield.Skip(4).Take(4).ToArray(), 0);
-            
-            if (level < 0)
+            try
             {
-                option_level = SocketOptionLevel.Socket;
+                Int32 socketHandle = BitConverter.ToInt32(packetCmd.datafield.Take(4).ToArray(), 0);
+                Int32 level = BitConverter.ToInt32(packetCmd.datafield.Skip(4).Take(4).ToArray(), 0);
+            
+                SocketOptionLevel option_level = (SocketOptionLevel)BitConverter.ToInt32(packetCmd.datafield.Skip(4).Take(4).ToArray(), 0);
+            
+                if (level < 0)
+                {
+                    option_level = SocketOptionLevel.Socket;
+                }
+
+                Int32 option_nameNumber = BitConverter.ToInt32(packetCmd.datafield.Skip(8).Take(4).ToArray(), 0);
+                SocketOptionName option_name = (SocketOptionName)BitConverter.ToInt32(packetCmd.datafield.Skip(8).Take(4).ToArray(), 0);
+            
+                Int16 option_value_size = BitConverter.ToInt16(packetCmd.datafield.Skip(12).Take(2).ToArray(), 0);
+
+                DataField = packetCmd.datafield.Skip(14).Take(option_value_size).ToArray();
+
+            
+                s_Socket.SetSocketOption(option_level, option_name, DataField);
+
+                var option_value = s_Socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger);
+
+                LogInfo(String.Format("cmdCuSetSockOpt Linger: {0}",option_value));
+
+                LogInfo(String.Format("cmdCuSetSockOpt Data: {0}",ToHexString(DataField)));
             }
-
-            Int32 option_nameNumber = BitConverter.ToInt32(packetCmd.datafield.Skip(8).Take(4).ToArray(), 0);
-            SocketOptionName option_name = (SocketOptionName)BitConverter.ToInt32(packetCmd.datafield.Skip(8).Take(4).ToArray(), 0);
-            
-            Int16 option_value_size = BitConverter.ToInt16(packetCmd.datafield.Skip(12).Take(2).ToArray(), 0);
-
-            DataField = packetCmd.datafield.Skip(14).Take(option_value_size).ToArray();
-
-            
-            s_Socket.SetSocketOption(option_level, option_name, DataField);
-
-            var option_value = s_Socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger);
-
-            LogInfo(String.Format("cmdCuSetSockOpt Linger: {0}",option_value));
-
-            LogInfo(String.Format("cmdCuSetSockOpt Data: {0}",ToHexString(DataField)));
+            catch (Exception ex)
+            {
+                errorCode = 1;
+                LogError(ex.ToString());
+            }
 
             packetResp.PrepareResponse(packetCmd, errorCode);
             respSend(packetResp);

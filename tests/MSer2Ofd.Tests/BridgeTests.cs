@@ -115,15 +115,20 @@ namespace MSer2Ofd.Tests
             Reply host = device.Command (2, 5, 0x71, Device.Str ("localhost"));
             Assert.Equal (0, host.Error);
             Assert.Equal (new byte [] { 127, 0, 0, 1 }, host.Payload.Skip (14).Take (4));
+            Assert.Equal (1, device.Command (2, 5, 0x71).Error);
+            Assert.Equal (2097, device.Command (2, 5, 0x71, Device.Str ("no-such-host.invalid")).Error);
+            Assert.Equal (2097, device.Command (2, 5, 0x71, Device.Str ("::1")).Error);
 
-            byte [] connect = BitConverter.GetBytes (1).Concat (BitConverter.GetBytes ((short)16)).Concat (new [] { (byte)(server.Port >> 8), (byte)server.Port, (byte)127, (byte)0, (byte)0, (byte)1 })
+            Func<int, byte []> connect = port => BitConverter.GetBytes (1).Concat (BitConverter.GetBytes ((short)16)).Concat (new [] { (byte)(port >> 8), (byte)port, (byte)127, (byte)0, (byte)0, (byte)1 })
                 .Concat (BitConverter.GetBytes (100L)).Concat (BitConverter.GetBytes (1000)).ToArray ();
-            Assert.Equal (0, device.Command (3, 5, 0x72, connect).Error);
-            server.Accept ();
+            Assert.Equal (2097, device.Command (3, 5, 0x72, connect (Server.ClosedPort ())).Error);
+            Assert.Equal (0, device.Command (3, 5, 0x72, connect (server.Port)).Error);
+            NetworkStream first = server.Accept ();
 
             byte [] keepAlive = BitConverter.GetBytes (1).Concat (BitConverter.GetBytes (0xFFFF)).Concat (BitConverter.GetBytes ((int)SocketOptionName.KeepAlive))
                 .Concat (BitConverter.GetBytes ((short)4)).Concat (BitConverter.GetBytes (1)).ToArray ();
             Assert.Equal (0, device.Command (4, 5, 0x73, keepAlive).Error);
+            Assert.Equal (1, device.Command (4, 5, 0x73, 1, 0).Error);
 
             Reply sent = device.Command (5, 5, 0x74, BitConverter.GetBytes (1).Concat (new byte [] { 2, 0, 0x41, 0x42 }).ToArray ());
             Assert.Equal (new byte [] { 2, 0, 0, 0 }, sent.Payload);
@@ -132,11 +137,20 @@ namespace MSer2Ofd.Tests
 
             peer.Write (new byte [] { 7, 8, 9 }, 0, 3);
             Thread.Sleep (300);
-            Assert.Equal (new byte [] { 3, 0, 7, 8, 9 }, device.Command (6, 5, 0x75, 1, 0, 0, 0, 3, 0).Payload);
+            Assert.Equal (new byte [] { 3, 0, 7, 8, 9 }, device.Command (6, 5, 0x75, 1, 0, 16, 0, 0, 0).Payload);
 
             Assert.Equal (0, device.Command (7, 5, 0x76).Error);
             Assert.Equal (0, peer.Read (new byte [1], 0, 1));
+            Assert.Equal (0, first.Read (new byte [1], 0, 1));
             Assert.Equal (0, device.Command (8, 5, 0x77).Error);
+        }
+
+        [Fact]
+        public void CuCommandsBeforeSocket_AnswerWithError ()
+        {
+            Assert.Equal (2098, device.Command (1, 5, 0x74, 1, 0, 0, 0, 1, 0, 0x41).Error);
+            Assert.Equal (2099, device.Command (2, 5, 0x75, 1, 0, 16, 0, 0, 0).Error);
+            Assert.Equal (2100, device.Command (3, 5, 0x76).Error);
         }
     }
 }
