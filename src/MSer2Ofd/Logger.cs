@@ -62,7 +62,7 @@ namespace MSer2Ofd
             {
                 ConsoleAppender consoleAppender = new ConsoleAppender
                 {
-                    Layout = patternLayoutFile
+                    Layout = patternLayoutConsole
                 };
                 BasicConfigurator.Configure (roller, consoleAppender);
             }

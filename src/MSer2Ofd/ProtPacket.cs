@@ -129,6 +129,8 @@ namespace MSer2Ofd
                 // Cleared only here, while looking for a new header, so a completed packet stays
                 // flagged until the next byte is fed.
                 this.packetReceived = false;
+                // A byte that does not start or continue a header is dropped from the record, so
+                // the record, its checksum and its MD5 begin at the header.
                 if (c == 0x88)
                 {
                     this.state = 1;
@@ -136,6 +138,7 @@ namespace MSer2Ofd
                 else
                 {
                     this.state = 0;
+                    this.index4debug = 0;
                 }
                 break;
             case 1:
@@ -146,18 +149,24 @@ namespace MSer2Ofd
                 else
                 {
                     this.state = 0;
+                    this.index4debug = 0;
                 }
                 break;
             case 2:
-                // A wrong byte sends the machine back to state 0 without looking at that byte
-                // again, so the sequence 88 88 88 89 does not match.
+                // A third 0x88 may start the header, so the first one is dropped from the record
+                // and 88 88 88 89 matches.
                 if (c == 0x89)
                 {
                     this.state = 3;
                 }
+                else if (c == 0x88)
+                {
+                    this.index4debug = 2;
+                }
                 else
                 {
                     this.state = 0;
+                    this.index4debug = 0;
                 }
                 break;
             case 3:
@@ -340,6 +349,10 @@ namespace MSer2Ofd
                     Array.Copy (this.datafield, this.dataIdxReadParam, buffValue, 0, strLen);
                     this.dataIdxReadParam += strLen;
                 }
+                else
+                {
+                    return false;
+                }
             }
             catch
             {
@@ -362,6 +375,10 @@ namespace MSer2Ofd
                     buffValue = new Byte [strLen];
                     Array.Copy (this.datafield, this.dataIdxReadParam, buffValue, 0, strLen);
                     this.dataIdxReadParam += strLen;
+                }
+                else
+                {
+                    return false;
                 }
             }
             catch
