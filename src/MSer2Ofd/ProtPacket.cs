@@ -4,7 +4,7 @@
  * little-endian total length, then counter, context, command, payload and a one-byte checksum. A
  * packet whose checksum matches sets packetReceived and stores an MD5 of its bytes. The caller
  * then reads payload fields in order with the GetParam methods, which share one cursor. A reply is
- * built with PrepareResponse, SetParam calls and DeserializeResponse, which frames it with an
+ * built with PrepareResponse, SetParam calls and SerializeResponse, which frames it with an
  * error code and a checksum.
  */
 namespace MSer2Ofd
@@ -60,7 +60,7 @@ namespace MSer2Ofd
         public byte [] datafield;
         /// <summary>
         /// Count of payload bytes written so far, both while receiving and while appending reply
-        /// fields; DeserializeResponse sends exactly this many.
+        /// fields; SerializeResponse sends exactly this many.
         /// </summary>
         public Int32 datafiller;
         public byte crc;
@@ -405,11 +405,11 @@ namespace MSer2Ofd
 
         public void SetErrorCode (Int32 err)
         {
-            // DeserializeResponse sends only the low 16 bits, little-endian.
+            // SerializeResponse sends only the low 16 bits, little-endian.
             this.errorcode = err;
         }
 
-        public byte [] DeserializeResponse ()
+        public byte [] SerializeResponse ()
         {
             // A reply frame is 3 header bytes, 2 length bytes, counter, context, command, 2
             // error-code bytes, the payload and 1 checksum byte, which is 11 bytes plus the
@@ -528,17 +528,17 @@ namespace MSer2Ofd
 
         private static Byte calcCRC (Byte [] src, int len)
         {
-            int intValue1 = 0;
+            int sum = 0;
             for (int i = 0; i < len; i++)
             {
                 // The bytes are summed in an int, then the high and low bytes of the sum's low 16
                 // bits are XORed; a sum of 0x1234 gives 0x12 ^ 0x34 = 0x26. Sum bits above bit 15
                 // do not affect the result.
-                intValue1 += src [i];
+                sum += src [i];
             }
-            Byte byte1 = (byte)((intValue1 & 0xFF00) >> 8);
-            Byte byte2 = (byte)((intValue1 & 0xFF));
-            return (Byte)(byte1 ^ byte2);
+            Byte high = (byte)((sum & 0xFF00) >> 8);
+            Byte low = (byte)(sum & 0xFF);
+            return (Byte)(high ^ low);
         }
     }
 }

@@ -70,7 +70,7 @@ namespace MSer2Ofd
 
         public void StartOfdSerialMonitor()
         {
-            this.AddInsetUSBHandler();
+            this.AddInsertUSBHandler();
             this.AddRemoveUSBHandler();
 
             lock (ruSerialPortListLock)
@@ -110,7 +110,7 @@ namespace MSer2Ofd
             }
         }
 
-        private void AddInsetUSBHandler()
+        private void AddInsertUSBHandler()
         {
             ManagementScope oScope = new ManagementScope("root\\CIMV2");
             oScope.Options.EnablePrivileges = true;

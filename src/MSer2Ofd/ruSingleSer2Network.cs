@@ -265,7 +265,7 @@ namespace MSer2Ofd
             try
             {
                 mutexSendSerial.WaitOne();
-                byte[] responseBuff = packetResp.DeserializeResponse();
+                byte[] responseBuff = packetResp.SerializeResponse();
                 LogPacketResp(responseBuff);
                 // Save last response to avoid multiple cmds issues on same context
                 lastResponse lastResp = new lastResponse();
@@ -417,7 +417,7 @@ namespace MSer2Ofd
         /// Return informational version of application.
         /// </summary>
         /// <returns>informational version</returns>
-        private static string GetAssemblyFileVersion()
+        private static string GetAssemblyInformationalVersion()
         {
             AssemblyInformationalVersionAttribute objAssemblyInformationalVersionAttribute = (AssemblyInformationalVersionAttribute)Attribute.GetCustomAttribute(typeof(Program).Assembly, typeof(AssemblyInformationalVersionAttribute));
             return objAssemblyInformationalVersionAttribute.InformationalVersion;
@@ -436,9 +436,9 @@ namespace MSer2Ofd
             LogInfo("Sending response code " + errorCode);
             packetResp.PrepareResponse(packetCmd, errorCode);
             packetResp.SetParamString("MSer2Ofd");
-            packetResp.SetParamString(GetAssemblyFileVersion());
+            packetResp.SetParamString(GetAssemblyInformationalVersion());
             respSend(packetResp);
-            LogInfo(String.Format("My info : {0} - FWREL:{1}", "MSer2Ofd", GetAssemblyFileVersion()));
+            LogInfo(String.Format("My info : {0} - FWREL:{1}", "MSer2Ofd", GetAssemblyInformationalVersion()));
         }
 
         protected void cmdSendTcp(ProtPacket packetCmd)
