@@ -42,15 +42,12 @@ namespace MSer2Ofd
             // base MethodInfo still runs the service's override.
             MethodInfo onStartMethod = typeof (ServiceBase).GetMethod ("OnStart", BindingFlags.Instance | BindingFlags.NonPublic);
 
-            string message = Assembly.GetExecutingAssembly ().GetName ().Version.ToString ();
-            string messageExtended = Assembly.GetExecutingAssembly ().GetName ().VersionCompatibility.ToString ();
-
             // The value printed as the version is the assembly's informational version attribute.
             var attribute = Assembly.GetExecutingAssembly ().GetCustomAttribute<AssemblyInformationalVersionAttribute> ();
-            string v1 = attribute.InformationalVersion;
+            string version = attribute.InformationalVersion;
             foreach (ServiceBase service in servicesToRun)
             {
-                Console.WriteLine ("Starting {0}... V {1}", service.ServiceName, v1);
+                Console.WriteLine ("Starting {0}... V {1}", service.ServiceName, version);
                 // OnStart receives an empty argument array, which means no start parameters.
                 onStartMethod.Invoke (service, new object [] { new string [] { } });
                 Console.WriteLine ("Started");

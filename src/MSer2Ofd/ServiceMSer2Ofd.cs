@@ -229,7 +229,7 @@ namespace MSer2Ofd
             {
                 foreach (var item in ruSerialPortList)
                 {
-                    foreach (var tm in (item.Value).GetConnectionsInfo)
+                    foreach (var tm in item.Value.GetConnectionsInfo)
                     {
                         connectedPorts += String.Format("{0}|{1}:{2:0},", item.Key, tm.ipAddress, tm.ipPort);
                     }

@@ -246,14 +246,12 @@ namespace MSer2Ofd
 
         protected void LogPacketResp(byte[] buff)
         {
-            int bufflen;
-            bufflen = buff.Length;
-            LogInfo(String.Format("TX ANSWER CMD {0:X2}h, context {1:X2}h, errorcode {2:0}, counter {3:X2}h", (int)buff[7], buff[6], (int)(buff[8] + (buff[9] << 8)), buff[5]));
+            LogInfo(String.Format("TX ANSWER CMD {0:X2}h, context {1:X2}h, errorcode {2:0}, counter {3:X2}h", buff[7], buff[6], buff[8] + (buff[9] << 8), buff[5]));
             string debugString = "Sending buff : ";
 
-            for (int i = 0; i < bufflen; i++)
+            for (int i = 0; i < buff.Length; i++)
             {
-                debugString += string.Format("{0:X2} ", (int)buff[i]);
+                debugString += string.Format("{0:X2} ", buff[i]);
             }
             LogInfo(debugString);
 
@@ -550,7 +548,7 @@ namespace MSer2Ofd
                 
                 ushort portU = BitConverter.ToUInt16(packetCmd.datafield.Skip(6).Take(2).Reverse().ToArray(), 0);
                 
-                ipaddressstr = string.Format("{0}.{1}.{2}.{3}", Convert.ToInt16(packetCmd.datafield[8]), Convert.ToInt16(packetCmd.datafield[9]), Convert.ToInt16(packetCmd.datafield[10]), Convert.ToInt16(packetCmd.datafield[11]));
+                ipaddressstr = string.Format("{0}.{1}.{2}.{3}", packetCmd.datafield[8], packetCmd.datafield[9], packetCmd.datafield[10], packetCmd.datafield[11]);
 
                 int recvSize = BitConverter.ToInt32(packetCmd.datafield.Skip(12).Take(8).ToArray(), 0);
                 
@@ -707,7 +705,6 @@ namespace MSer2Ofd
             ProtPacket packetResp = new ProtPacket();
 
             byte[] socketDataToSend = null;
-            byte[] data = null;
             
 
             try
@@ -795,7 +792,7 @@ namespace MSer2Ofd
 
             respSend(packetResp);
 
-            return data;
+            return null;
         }
        
         protected void cmdCuCloseSocket(ProtPacket packetCmd)
@@ -894,7 +891,7 @@ namespace MSer2Ofd
                 Int32 socketHandle = BitConverter.ToInt32(packetCmd.datafield.Take(4).ToArray(), 0);
                 Int32 level = BitConverter.ToInt32(packetCmd.datafield.Skip(4).Take(4).ToArray(), 0);
             
-                SocketOptionLevel option_level = (SocketOptionLevel)BitConverter.ToInt32(packetCmd.datafield.Skip(4).Take(4).ToArray(), 0);
+                SocketOptionLevel option_level = (SocketOptionLevel)level;
             
                 if (level < 0)
                 {
@@ -902,7 +899,7 @@ namespace MSer2Ofd
                 }
 
                 Int32 option_nameNumber = BitConverter.ToInt32(packetCmd.datafield.Skip(8).Take(4).ToArray(), 0);
-                SocketOptionName option_name = (SocketOptionName)BitConverter.ToInt32(packetCmd.datafield.Skip(8).Take(4).ToArray(), 0);
+                SocketOptionName option_name = (SocketOptionName)option_nameNumber;
             
                 Int16 option_value_size = BitConverter.ToInt16(packetCmd.datafield.Skip(12).Take(2).ToArray(), 0);
 
